@@ -91,7 +91,9 @@ internal sealed class WindowsMediaSessionController : IMediaSessionController, I
             _monitorIndex,
             encoder.Width,
             encoder.Height,
-            encoder.FramesPerSecond), _captureBackend);
+            encoder.FramesPerSecond,
+            IdleFramesPerSecond: 3,
+            ConvertHdrToSdr: encoder.HdrToSdr), _captureBackend);
         _encoder = new MediaFoundationEncoder(
             new MediaFoundationH264EncoderBackend(_graphics));
         _sink = new MeasuringVideoSink(_transport);
@@ -99,7 +101,7 @@ internal sealed class WindowsMediaSessionController : IMediaSessionController, I
             capture,
             _encoder,
             _sink,
-            new FrameRateGovernor(encoder.FramesPerSecond, maxBacklog: 3));
+            new FrameRateGovernor(encoder.FramesPerSecond));
         await _pipeline.StartAsync(encoder, cancellationToken).ConfigureAwait(false);
         _statsStop = new CancellationTokenSource();
         _statsTask = SendStatsLoopAsync(_statsStop.Token);
@@ -238,7 +240,7 @@ internal sealed class WindowsMediaSessionController : IMediaSessionController, I
                     type = "control.stats", v = "1.0", ts = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
                     sessionId, rttMs = Math.Round(network.RttMs, 1), fps = Math.Round(fps, 1), kbps = Math.Round(kbps, 1),
                     codec = "h264", capture = "wgc", encoder = encoder.Name, hardware = encoder.IsHardwareAccelerated,
-                    lossPct = Math.Round(network.LossPct, 2), lastError = _lastError }, ProtocolJson.Options),
+                    lossPct = Math.Round(network.LossPercent, 2), lastError = _lastError }, ProtocolJson.Options),
                 cancellationToken).ConfigureAwait(false);
         }
     }
@@ -286,8 +288,7 @@ internal sealed class WindowsMediaSessionController : IMediaSessionController, I
             height,
             fps,
             bitrate,
-            AllowHardware: false,
-            AllowFrameDropping: true);
+            HardwareRequired: false);
     }
 
     public async ValueTask DisposeAsync()

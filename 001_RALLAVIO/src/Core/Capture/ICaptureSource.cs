@@ -1,5 +1,23 @@
 namespace RALLAVIO.Core.Capture;
 
+public interface ICaptureSource : IAsyncDisposable
+{
+    string Name { get; }
+    event Func<CapturedFrame, ValueTask>? FrameReady;
+    ValueTask StartAsync(CancellationToken cancellationToken);
+    ValueTask StopAsync(CancellationToken cancellationToken);
+}
+
+/// <summary>
+/// The platform capture API behind a NativeCaptureSource; it raises every frame it captures.
+/// </summary>
+public interface INativeCaptureBackend : IAsyncDisposable
+{
+    event Func<CapturedFrame, ValueTask>? FrameReady;
+    ValueTask StartAsync(CaptureOptions options, CancellationToken cancellationToken);
+    ValueTask StopAsync(CancellationToken cancellationToken);
+}
+
 public sealed record CaptureOptions(int MonitorIndex, int Width, int Height, int FramesPerSecond,
     int IdleFramesPerSecond, bool ConvertHdrToSdr);
 

@@ -400,7 +400,7 @@ internal sealed class GpuNv12Converter : IDisposable
 			Usage = VideoUsage.OptimalSpeed
 		};
 		using ID3D11VideoProcessorEnumerator enumerator = _videoDevice.CreateVideoProcessorEnumerator(desc);
-		using ID3D11VideoProcessor processor = _videoDevice.CreateVideoProcessor(enumerator);
+		using ID3D11VideoProcessor processor = _videoDevice.CreateVideoProcessor(enumerator, 0);
 		var outputDesc = checked(new Texture2DDescription(Vortice.DXGI.Format.NV12, (uint)outputWidth, (uint)outputHeight, 1, 0, BindFlags.RenderTarget,
 			ResourceUsage.Default, CpuAccessFlags.None, 1, 0, ResourceOptionFlags.None));
 		// The caller owns the returned texture; it is disposed here only if the conversion fails.
