@@ -235,6 +235,9 @@ internal sealed class WindowsMediaSessionController : IMediaSessionController, I
             var kbps = Math.Max(0, snapshot.Bytes - previous.Bytes) * 8.0 / 1_000.0 / elapsed;
             previous = snapshot;
             var network = _transport.GetMediaMetrics();
+            var decision = _bitrateController.Update(network, _preset);
+            await encoder.SetBitrateAsync(decision.BitrateKbps, cancellationToken).ConfigureAwait(false);
+            if (decision.ForceKeyFrame) RequestKeyFrame();
             await _transport.SendTextAsync("control", JsonSerializer.Serialize(
                 new {
                     type = "control.stats", v = "1.0", ts = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
