@@ -1,0 +1,43 @@
+using System.IO.Pipes;
+using System.Text.Json;
+using RALLAVIO.Core.IPC;
+using RALLAVIO.Core.Security;
+using RALLAVIO.SessionHost;
+
+namespace RALLAVIO.Tests;
+
+public sealed class PairingPipeTests
+{
+    private static async Task<PairingUiResponse> AskAsync(string json, byte[]? rawFrame = null)
+    {
+        using var pipe = new NamedPipeClientStream(".", PairingUiProtocol.CurrentSessionPipeName(), PipeDirection.InOut, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
+        await pipe.ConnectAsync(5000);
+        if (rawFrame is null) await PipeFrameCodec.WriteAsync(pipe, System.Text.Encoding.UTF8.GetBytes(json), default);
+        else await pipe.WriteAsync(rawFrame);
+        return JsonSerializer.Deserialize<PairingUiResponse>(await PipeFrameCodec.ReadAsync(pipe, default), JsonSerializerOptions.Web)!;
+    }
+
+    [Fact]
+    public async Task TrayGetsPairingAndTheServerServesTheNextClient()
+    {
+        var folder = Directory.CreateTempSubdirectory("rallavio-pipe-").FullName;
+        using var identity = new IdentityKeyStore(new DpapiSecretStore(Path.Combine(folder, "identity.key")));
+        using var pairing = new PairingService(identity);
+        using var stop = new CancellationTokenSource();
+        var server = new PairingUiServer(_ => ValueTask.FromResult(pairing.Begin("wss://rendezvous.test/", "sha-256 AB")));
+        var running = server.RunAsync(stop.Token);
+
+        var created = await AskAsync("""{"type":"pairing.create"}""");
+        Assert.True(created.Success);
+        Assert.Equal(identity.AgentId, created.Pairing!.AgentId);
+        var refused = await AskAsync("""{"type":"pairing.delete"}""");
+        Assert.False(refused.Success);
+        Assert.Equal("Unsupported tray request.", refused.Error);
+        var oversized = await AskAsync("", BitConverter.GetBytes(PipeFrameCodec.MaximumFrameBytes + 1));
+        Assert.False(oversized.Success);
+
+        stop.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => running);
+        Directory.Delete(folder, true);
+    }
+}
