@@ -26,7 +26,9 @@ public sealed class FileBackpressure
     {
         if (bufferedAmount >= _high)
         {
-            Interlocked.Exchange(ref _paused, 1);
+            // A release left by a resume that no writer waited for is taken back, so the new pause
+            // holds.
+            if (Interlocked.Exchange(ref _paused, 1) == 0) _resumed.Wait(0);
             return;
         }
         // Release runs only on the 1-to-0 transition and while the count is zero, so the semaphore
