@@ -43,7 +43,7 @@ public sealed class MediaFoundationEncoder : IVideoEncoder
         return _backend.ConfigureAsync(settings, cancellationToken);
     }
 
-    public ValueTask<EncodedVideoFrame> EncodeAsync(
+    public ValueTask<EncodedVideoFrame?> EncodeAsync(
         CapturedFrame frame,
         bool forceKeyFrame,
         CancellationToken cancellationToken)
