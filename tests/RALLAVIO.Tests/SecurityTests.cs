@@ -14,6 +14,8 @@ public sealed class SecurityTests : IDisposable
         public override DateTimeOffset GetUtcNow() => Now;
     }
 
+    internal static string Base64Url(ReadOnlySpan<byte> value) => Convert.ToBase64String(value).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+
     internal static byte[] FromBase64Url(string value) =>
         Convert.FromBase64String(value.Replace('-', '+').Replace('_', '/') + new string('=', (4 - value.Length % 4) % 4));
 

@@ -55,13 +55,11 @@ public sealed class SignalingTests : IAsyncLifetime
         Directory.Delete(_folder, true);
     }
 
-    private static string Base64Url(ReadOnlySpan<byte> value) => Convert.ToBase64String(value).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-
     private static (string DeviceId, string PublicKey) NewDevice()
     {
         using var key = Key.Create(SignatureAlgorithm.Ed25519);
         var raw = key.PublicKey.Export(KeyBlobFormat.RawPublicKey);
-        return ("device_" + Base64Url(SHA256.HashData(raw).AsSpan(0, 18)), Base64Url(raw));
+        return ("device_" + SecurityTests.Base64Url(SHA256.HashData(raw).AsSpan(0, 18)), SecurityTests.Base64Url(raw));
     }
 
     private async Task<(ClientWebSocket? Socket, HttpStatusCode Status)> TryConnectAsync(string query)

@@ -13,8 +13,6 @@ public sealed class UpdateTests : IDisposable
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("rallavio-update-").FullName;
 
-    private static string Base64Url(byte[] value) => Convert.ToBase64String(value).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-
     private JsonObject SignedManifest(IdentityKeyStore signer)
     {
         var manifest = JsonNode.Parse("""
@@ -22,7 +20,7 @@ public sealed class UpdateTests : IDisposable
             "version":"1.2.0","url":"https://updates.test/setup.exe","sha256":"00","size":1}]}
             """)!.AsObject();
         var signature = signer.Sign(Encoding.UTF8.GetBytes(ProtocolJson.Canonicalize(manifest.ToJsonString())));
-        manifest["signature"] = new JsonObject { ["algorithm"] = "Ed25519", ["keyId"] = "release-1", ["value"] = Base64Url(signature) };
+        manifest["signature"] = new JsonObject { ["algorithm"] = "Ed25519", ["keyId"] = "release-1", ["value"] = SecurityTests.Base64Url(signature) };
         return manifest;
     }
 

@@ -29,7 +29,7 @@ public sealed class ChromiumAccessibility {
         }
         var asked = 0;
         EnumChildWindows(windowHandle, (child, _) => {
-            if (ClassNameOf(child) == RenderWidgetClass) {
+            if (WindowTracker.ClassNameOf(child) == RenderWidgetClass) {
                 SendMessageTimeout(child, WM_GETOBJECT, 0, OBJID_CLIENT, SMTO_ABORTIFHUNG, RequestTimeoutMilliseconds, out _);
                 asked++;
             }
@@ -43,21 +43,12 @@ public sealed class ChromiumAccessibility {
         }
     }
 
-    private static string ClassNameOf(nint window) {
-        var buffer = new char[256];
-        var length = GetClassName(window, buffer, buffer.Length);
-        return new string(buffer, 0, Math.Max(0, length));
-    }
-
     private delegate bool EnumWindowsProc(nint window, nint parameter);
 
     // EnumChildWindows walks all descendants, not only direct children.
     [DllImport("user32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
     private static extern bool EnumChildWindows(nint parent, EnumWindowsProc callback, nint parameter);
-
-    [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern int GetClassName(nint window, [Out] char[] className, int maximumCount);
 
     [DllImport("user32.dll", SetLastError = true)]
     private static extern nint SendMessageTimeout(nint window, uint message, nint wParam, nint lParam, uint flags, uint timeoutMilliseconds, out nint result);
