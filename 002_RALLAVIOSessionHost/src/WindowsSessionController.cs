@@ -125,6 +125,8 @@ internal sealed class WindowsMediaSessionController : IMediaSessionController, I
             {
                 try { await _statsTask.ConfigureAwait(false); }
                 catch (OperationCanceledException) { }
+                // A stats loop that failed does not stop the teardown; its error is kept.
+                catch (Exception exception) { RecordError(exception); }
             }
             _statsStop.Dispose();
         }
@@ -207,7 +209,9 @@ internal sealed class WindowsMediaSessionController : IMediaSessionController, I
     /// </summary>
     public void RequestKeyFrame() => _pipeline?.RequestKeyFrame();
 
-    private void OnCaptureFailed(object? sender, Exception error) =>
+    private void OnCaptureFailed(object? sender, Exception error) => RecordError(error);
+
+    private void RecordError(Exception error) =>
         _lastError = $"{error.GetType().Name}: {error.Message}";
 
     private async Task SendStatsLoopAsync(CancellationToken cancellationToken)
@@ -216,6 +220,8 @@ internal sealed class WindowsMediaSessionController : IMediaSessionController, I
         // The first tick measures against zero counters and the loop's start time, so it reports
         // everything sent since startup.
         var previous = new VideoSinkSnapshot(0, 0, DateTimeOffset.UtcNow);
+        // The bitrate this loop last set on the encoder; 0 until it sets one.
+        var bitrateKbps = 0;
         while (await timer.WaitForNextTickAsync(cancellationToken).ConfigureAwait(false))
         {
             var sessionId = _sessionId;
@@ -236,11 +242,19 @@ internal sealed class WindowsMediaSessionController : IMediaSessionController, I
             previous = snapshot;
             var network = _transport.GetMediaMetrics();
             var decision = _bitrateController.Update(network, _preset);
-            await encoder.SetBitrateAsync(decision.BitrateKbps, cancellationToken).ConfigureAwait(false);
-            if (decision.ForceKeyFrame) RequestKeyFrame();
+            if (decision.BitrateKbps != bitrateKbps)
+            {
+                // A refusal is reported in the stats and the loop goes on at the encoder's rate.
+                try
+                {
+                    await encoder.SetBitrateAsync(decision.BitrateKbps, cancellationToken).ConfigureAwait(false);
+                    bitrateKbps = decision.BitrateKbps;
+                }
+                catch (Exception exception) when (exception is not OperationCanceledException) { RecordError(exception); }
+            }
             await _transport.SendTextAsync("control", JsonSerializer.Serialize(
                 new {
-                    type = "control.stats", v = "1.0", ts = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+                    type = "control.stats", protoVersion = "1.0", ts = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
                     sessionId, rttMs = Math.Round(network.RttMs, 1), fps = Math.Round(fps, 1), kbps = Math.Round(kbps, 1),
                     codec = "h264", capture = "wgc", encoder = encoder.Name, hardware = encoder.IsHardwareAccelerated,
                     lossPct = Math.Round(network.LossPercent, 2), lastError = _lastError }, ProtocolJson.Options),
@@ -255,7 +269,7 @@ internal sealed class WindowsMediaSessionController : IMediaSessionController, I
         var monitors = DisplayGeometry.All();
         await _transport.SendTextAsync("control", JsonSerializer.Serialize(
             new {
-                type = "control.monitor.list", v = "1.0", ts = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), sessionId,
+                type = "control.monitor.list", protoVersion = "1.0", ts = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), sessionId,
                 monitors = monitors.Select(display => new {
                     idx = display.Index,
                     name = display.Name,
