@@ -65,8 +65,10 @@ public static class DisplayGeometry
         return dpiX / 96.0;
     }
 
-    // HDR is on when the output runs in the BT.2020 PQ (ST 2084) colour space; outputs older than
-    // IDXGIOutput6 cannot report it and count as SDR.
+    /// <summary>
+    /// HDR is on when the output runs in the BT.2020 PQ (ST 2084) colour space; outputs older than
+    /// IDXGIOutput6 cannot report it and count as SDR.
+    /// </summary>
     static bool IsHdr(IDXGIOutput output)
     {
         using var output6 = output.QueryInterfaceOrNull<IDXGIOutput6>();

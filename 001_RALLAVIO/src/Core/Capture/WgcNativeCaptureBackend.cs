@@ -25,7 +25,7 @@ public sealed class WgcNativeCaptureBackend : INativeCaptureBackend
     static readonly Guid DxgiInterfaceAccessId = new("a9b3d012-3df2-4ee3-b8d1-8695f457d3c1");
 
     readonly D3D11DeviceResources _graphics;
-    readonly object _sync = new();
+    readonly Lock _gate = new();
     IDirect3DDevice? _device;
     GraphicsCaptureItem? _item;
     Direct3D11CaptureFramePool? _pool;
@@ -47,7 +47,7 @@ public sealed class WgcNativeCaptureBackend : INativeCaptureBackend
     public ValueTask StartAsync(CaptureOptions options, CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        lock (_sync)
+        lock (_gate)
         {
             if (_pool is not null) throw new InvalidOperationException("Capture is already running.");
             var display = DisplayGeometry.All().SingleOrDefault(item => item.Index == options.MonitorIndex)
@@ -158,7 +158,7 @@ public sealed class WgcNativeCaptureBackend : INativeCaptureBackend
 
     public async ValueTask StopAsync(CancellationToken cancellationToken)
     {
-        lock (_sync)
+        lock (_gate)
         {
             if (_pool is null) return;
             Interlocked.Exchange(ref _stopping, 1);
@@ -175,7 +175,7 @@ public sealed class WgcNativeCaptureBackend : INativeCaptureBackend
         }
         finally
         {
-            lock (_sync) ReleasePool();
+            lock (_gate) ReleasePool();
         }
     }
 

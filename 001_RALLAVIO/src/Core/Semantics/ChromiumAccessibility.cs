@@ -7,9 +7,9 @@ namespace RALLAVIO.Core.Semantics;
 /// of a Chromium window sees little more than the frame until its render widgets are asked.
 /// </summary>
 public sealed class ChromiumAccessibility {
-    private const uint WM_GETOBJECT = 0x003D;
-    private const int OBJID_CLIENT = -4;
-    private const uint SMTO_ABORTIFHUNG = 0x0002;
+    private const uint WmGetObject = 0x003D;
+    private const int ObjidClient = -4;
+    private const uint SmtoAbortIfHung = 0x0002;
     // A render widget answers at once when healthy; a hung one must not hold up the scan.
     private const uint RequestTimeoutMilliseconds = 100;
     private const string RenderWidgetClass = "Chrome_RenderWidgetHostHWND";
@@ -30,7 +30,7 @@ public sealed class ChromiumAccessibility {
         var asked = 0;
         EnumChildWindows(windowHandle, (child, _) => {
             if (WindowTracker.ClassNameOf(child) == RenderWidgetClass) {
-                SendMessageTimeout(child, WM_GETOBJECT, 0, OBJID_CLIENT, SMTO_ABORTIFHUNG, RequestTimeoutMilliseconds, out _);
+                SendMessageTimeout(child, WmGetObject, 0, ObjidClient, SmtoAbortIfHung, RequestTimeoutMilliseconds, out _);
                 asked++;
             }
             return true;
@@ -47,13 +47,11 @@ public sealed class ChromiumAccessibility {
 
     // EnumChildWindows walks all descendants, not only direct children.
     [DllImport("user32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
     private static extern bool EnumChildWindows(nint parent, EnumWindowsProc callback, nint parameter);
 
     [DllImport("user32.dll", SetLastError = true)]
     private static extern nint SendMessageTimeout(nint window, uint message, nint wParam, nint lParam, uint flags, uint timeoutMilliseconds, out nint result);
 
     [DllImport("user32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
     private static extern bool IsWindow(nint window);
 }

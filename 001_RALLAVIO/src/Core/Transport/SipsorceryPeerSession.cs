@@ -21,18 +21,17 @@ public sealed class SipsorceryPeerSession : IEncodedVideoSink, IDisposable
     private static readonly TimeSpan ChannelOpenTimeout = TimeSpan.FromSeconds(10);
     private readonly DtlsCertificateMaterial _material;
     private readonly MessageRouter _router = new();
-    private readonly object _sync = new();
+    private readonly Lock _gate = new();
     private RTCPeerConnection? _connection;
     private List<RTCDataChannel> _channels = [];
     private List<RTCIceServer> _iceServers = [];
     private double _rttMs;
     private double _lossPercent;
     private bool _pictureLoss;
-    private bool _disposed;
 
     public SipsorceryPeerSession(DtlsCertificateMaterial material)
     {
-        _material = material ?? throw new ArgumentNullException(nameof(material));
+        _material = material;
         // The same text the offer's a=fingerprint line carries, e.g. "sha-256 AB:CD:...".
         DtlsFingerprint = DtlsUtils.Fingerprint(X509CertificateStructure.GetInstance(material.CertificateDer)).ToString();
     }
@@ -54,9 +53,8 @@ public sealed class SipsorceryPeerSession : IEncodedVideoSink, IDisposable
     /// </summary>
     public void ConfigureIceServers(string[] urls, string username, string credential)
     {
-        ArgumentNullException.ThrowIfNull(urls);
         var servers = urls.Select(url => new RTCIceServer { urls = url, username = username, credential = credential }).ToList();
-        lock (_sync) _iceServers = servers;
+        lock (_gate) _iceServers = servers;
     }
 
     /// <summary>
@@ -64,11 +62,10 @@ public sealed class SipsorceryPeerSession : IEncodedVideoSink, IDisposable
     /// </summary>
     public async Task InitializeAsync(CancellationToken cancellationToken)
     {
-        ObjectDisposedException.ThrowIf(_disposed, this);
         cancellationToken.ThrowIfCancellationRequested();
         ResetForNewClient();
         List<RTCIceServer> servers;
-        lock (_sync) servers = [.. _iceServers];
+        lock (_gate) servers = [.. _iceServers];
         var connection = new RTCPeerConnection(new RTCConfiguration
         {
             iceServers = servers,
@@ -97,7 +94,7 @@ public sealed class SipsorceryPeerSession : IEncodedVideoSink, IDisposable
             throw;
         }
         connection.OnReceiveReport += OnReceiveReport;
-        lock (_sync)
+        lock (_gate)
         {
             _connection = connection;
             _channels = channels;
@@ -141,7 +138,7 @@ public sealed class SipsorceryPeerSession : IEncodedVideoSink, IDisposable
     {
         RTCPeerConnection? connection;
         List<RTCDataChannel> channels;
-        lock (_sync)
+        lock (_gate)
         {
             connection = _connection;
             channels = _channels;
@@ -165,8 +162,6 @@ public sealed class SipsorceryPeerSession : IEncodedVideoSink, IDisposable
     public ValueTask SendAsync(EncodedVideoFrame frame, CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        if (frame.Codec != VideoCodec.H264)
-            throw new NotSupportedException($"The video track carries H.264, not {frame.Codec}.");
         Current().SendVideo(frame.RtpDuration, frame.AnnexB.ToArray());
         return ValueTask.CompletedTask;
     }
@@ -181,7 +176,7 @@ public sealed class SipsorceryPeerSession : IEncodedVideoSink, IDisposable
         while (true)
         {
             RTCDataChannel? channel;
-            lock (_sync)
+            lock (_gate)
                 channel = _channels.FirstOrDefault(item => item.label == label && item.readyState == RTCDataChannelState.open);
             if (channel is not null)
             {
@@ -200,7 +195,7 @@ public sealed class SipsorceryPeerSession : IEncodedVideoSink, IDisposable
     /// </summary>
     public NetworkFeedback GetMediaMetrics()
     {
-        lock (_sync)
+        lock (_gate)
         {
             var feedback = new NetworkFeedback(_rttMs, _lossPercent, 0, _pictureLoss);
             _pictureLoss = false;
@@ -210,7 +205,7 @@ public sealed class SipsorceryPeerSession : IEncodedVideoSink, IDisposable
 
     private RTCPeerConnection Current()
     {
-        lock (_sync)
+        lock (_gate)
             return _connection ?? throw new InvalidOperationException("The peer session is not initialized.");
     }
 
@@ -236,7 +231,7 @@ public sealed class SipsorceryPeerSession : IEncodedVideoSink, IDisposable
             header.PayloadFeedbackMessageType is PSFBFeedbackTypesEnum.PLI or PSFBFeedbackTypesEnum.FIR;
         // Only the video track sends, so the first report block is about it.
         var sample = packet.ReceiverReport?.ReceptionReports?.FirstOrDefault();
-        lock (_sync)
+        lock (_gate)
         {
             if (sample is not null)
             {
@@ -258,9 +253,5 @@ public sealed class SipsorceryPeerSession : IEncodedVideoSink, IDisposable
         if (pictureRequested) KeyFrameRequested?.Invoke();
     }
 
-    public void Dispose()
-    {
-        _disposed = true;
-        ResetForNewClient();
-    }
+    public void Dispose() => ResetForNewClient();
 }
