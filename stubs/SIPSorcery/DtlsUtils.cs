@@ -1,6 +1,7 @@
 // Stand-in for SIPSorcery's DTLS certificate helpers (the SIPSorcery package is not served here).
-// CreateSelfSignedTlsCert makes a real self-signed ECDSA P-256 certificate with BouncyCastle, and
-// Fingerprint is the SHA-256 digest of a certificate's DER as the SDP a=fingerprint line carries it.
+// CreateSelfSignedTlsCert makes a real self-signed ECDSA P-256 (or RSA 2048) certificate with
+// BouncyCastle, and Fingerprint is the SHA-256 digest of a certificate's DER as the SDP
+// a=fingerprint line carries it.
 using System.Security.Cryptography;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Asn1.X9;
@@ -29,22 +30,25 @@ public class RTCCertificate2
 
 public class RTCDtlsFingerprint
 {
-    public string algorithm = "";
-    public string value = "";
+    private readonly string _text;
+
+    internal RTCDtlsFingerprint(string algorithm, string value) => _text = $"{algorithm} {value.ToUpperInvariant()}";
 
     /// <summary>
     /// The SDP form, e.g. "sha-256 AB:CD:...".
     /// </summary>
-    public override string ToString() => $"{algorithm} {value.ToUpperInvariant()}";
+    public override string ToString() => _text;
 }
 
 public class DtlsUtils
 {
-    public static (Certificate certificate, AsymmetricKeyParameter privateKey) CreateSelfSignedTlsCert()
+    public static (Certificate certificate, AsymmetricKeyParameter privateKey) CreateSelfSignedTlsCert(TlsCrypto crypto, bool useRsa = false)
     {
-        var random = new SecureRandom();
-        var keys = new ECKeyPairGenerator("EC");
-        keys.Init(new ECKeyGenerationParameters(X9ObjectIdentifiers.Prime256v1, random));
+        var random = crypto.SecureRandom;
+        IAsymmetricCipherKeyPairGenerator keys = useRsa ? new RsaKeyPairGenerator() : new ECKeyPairGenerator("EC");
+        keys.Init(useRsa
+            ? new RsaKeyGenerationParameters(BigInteger.ValueOf(0x10001), random, 2048, 25)
+            : new ECKeyGenerationParameters(X9ObjectIdentifiers.Prime256v1, random));
         var pair = keys.GenerateKeyPair();
         var name = new X509Name("CN=WebRTC");
         var generator = new X509V3CertificateGenerator();
@@ -55,14 +59,11 @@ public class DtlsUtils
         generator.SetNotBefore(DateTime.UtcNow.Date.AddDays(-1));
         generator.SetNotAfter(DateTime.UtcNow.Date.AddDays(30));
         generator.SetPublicKey(pair.Public);
-        var certificate = generator.Generate(new Asn1SignatureFactory("SHA256WITHECDSA", pair.Private, random));
-        var chain = new Certificate([new BcTlsCertificate(new BcTlsCrypto(random), certificate.GetEncoded())]);
+        var certificate = generator.Generate(new Asn1SignatureFactory(useRsa ? "SHA256WITHRSA" : "SHA256WITHECDSA", pair.Private, random));
+        var chain = new Certificate([crypto.CreateCertificate(certificate.GetEncoded())]);
         return (chain, pair.Private);
     }
 
-    public static RTCDtlsFingerprint Fingerprint(X509CertificateStructure certificate) => new()
-    {
-        algorithm = "sha-256",
-        value = BitConverter.ToString(SHA256.HashData(certificate.GetEncoded())).Replace('-', ':')
-    };
+    public static RTCDtlsFingerprint Fingerprint(X509CertificateStructure certificate) =>
+        new("sha-256", BitConverter.ToString(SHA256.HashData(certificate.GetEncoded())).Replace('-', ':'));
 }

@@ -1,22 +1,20 @@
 // Stand-in for SIPSorcery's RTCDataChannel (the SIPSorcery package is not served here). There is
 // no network here, so no SCTP association forms: a channel stays connecting, never opens, and no
 // message ever arrives on it.
-using System.Text;
 
 namespace SIPSorcery.Net;
 
 public enum RTCDataChannelState
 {
     connecting,
-    open,
-    closing,
-    closed
+    open
 }
 
+/// <summary>
+/// Only the type: no message arrives here, so no payload protocol is ever named.
+/// </summary>
 public enum DataChannelPayloadProtocols : uint
 {
-    WebRTC_String = 51,
-    WebRTC_Binary = 53
 }
 
 public delegate void OnDataChannelMessageDelegate(RTCDataChannel dc, DataChannelPayloadProtocols protocol, byte[] data);
@@ -30,7 +28,7 @@ public class RTCDataChannelInit
 public class RTCDataChannel
 {
     /// <summary>
-    /// The a=max-message-size the offer announces; larger sends are refused.
+    /// The a=max-message-size the offer announces.
     /// </summary>
     internal const int MaxMessageSize = 262_144;
 
@@ -39,7 +37,7 @@ public class RTCDataChannel
     /// </summary>
     internal RTCDataChannel(string label) => this.label = label;
 
-    public string label { get; }
+    public string label { get; set; }
     public RTCDataChannelState readyState { get; internal set; } = RTCDataChannelState.connecting;
 
 #pragma warning disable CS0067 // Nothing arrives without a network.
@@ -47,11 +45,9 @@ public class RTCDataChannel
 #pragma warning restore CS0067
 
     /// <summary>
-    /// Refuses oversized text; anything else has no association to travel on and goes nowhere.
+    /// No channel opens here, so nothing is ever sent.
     /// </summary>
     public void send(string message)
     {
-        if (Encoding.UTF8.GetByteCount(message) > MaxMessageSize)
-            throw new ApplicationException($"Data channel {label} message exceeds {MaxMessageSize} bytes.");
     }
 }

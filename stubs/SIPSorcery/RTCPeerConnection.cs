@@ -18,10 +18,10 @@ public enum RTCSdpType
 
 public enum SetDescriptionResultEnum
 {
-    OK,
-    NoRemoteMedia,
-    Error,
-    DtlsFingerprintMissing
+    OK = 0,
+    NoRemoteMedia = 5,
+    Error = 7,
+    DtlsFingerprintMissing = 8
 }
 
 public enum MediaStreamStatusEnum
@@ -30,10 +30,11 @@ public enum MediaStreamStatusEnum
     SendOnly
 }
 
+/// <summary>
+/// Only the type: no report arrives here, so no media type is ever named.
+/// </summary>
 public enum SDPMediaTypesEnum
 {
-    video,
-    application
 }
 
 public class RTCIceServer
@@ -76,18 +77,15 @@ public class RTCPeerConnection
     private readonly string _iceUfrag = RandomNumberGenerator.GetString(IceChars, 8);
     private readonly string _icePwd = RandomNumberGenerator.GetString(IceChars, 24);
     private readonly long _sdpSessionId = RandomNumberGenerator.GetInt32(int.MaxValue);
+    private readonly RTCDtlsFingerprint _fingerprint;
     private bool _haveLocalOffer;
     private bool _closed;
 
-    public RTCPeerConnection(RTCConfiguration? configuration = null)
-    {
-        // Without a certificate in the configuration a new self-signed one is made.
-        var der = configuration?.certificates2?.FirstOrDefault()?.Certificate?.GetEncoded()
-            ?? DtlsUtils.CreateSelfSignedTlsCert().certificate.GetCertificateAt(0).GetEncoded();
-        DtlsCertificateFingerprint = DtlsUtils.Fingerprint(X509CertificateStructure.GetInstance(der));
-    }
-
-    public RTCDtlsFingerprint DtlsCertificateFingerprint { get; }
+    /// <summary>
+    /// Signs with the first configured certificate, the one the offer's a=fingerprint names.
+    /// </summary>
+    public RTCPeerConnection(RTCConfiguration configuration) =>
+        _fingerprint = DtlsUtils.Fingerprint(X509CertificateStructure.GetInstance(configuration.certificates2![0].Certificate!.GetEncoded()));
 
 #pragma warning disable CS0067 // No RTCP arrives without a network.
     public event Action<IPEndPoint, SDPMediaTypesEnum, RTCPCompoundPacket>? OnReceiveReport;
@@ -129,7 +127,7 @@ public class RTCPeerConnection
 
     private void AppendTransport(StringBuilder sdp, int mid) => sdp.Append(
         $"c=IN IP4 0.0.0.0\r\na=ice-ufrag:{_iceUfrag}\r\na=ice-pwd:{_icePwd}\r\n" +
-        $"a=fingerprint:{DtlsCertificateFingerprint}\r\na=setup:actpass\r\na=mid:{mid}\r\n");
+        $"a=fingerprint:{_fingerprint}\r\na=setup:actpass\r\na=mid:{mid}\r\n");
 
     public Task setLocalDescription(RTCSessionDescriptionInit init)
     {
@@ -178,10 +176,5 @@ public class RTCPeerConnection
     /// </summary>
     public void SendVideo(uint durationRtpUnits, byte[] sample) => ArgumentNullException.ThrowIfNull(sample);
 
-    public void close()
-    {
-        _closed = true;
-        foreach (var channel in _channels)
-            channel.readyState = RTCDataChannelState.closed;
-    }
+    public void close() => _closed = true;
 }

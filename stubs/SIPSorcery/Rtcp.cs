@@ -16,45 +16,57 @@ public enum PSFBFeedbackTypesEnum : byte
 
 public class RTCPCompoundPacket
 {
-    public RTCPReceiverReport? ReceiverReport { get; init; }
-    public RTCPFeedback? Feedback { get; init; }
+    protected internal RTCPCompoundPacket() { }
+
+    public RTCPReceiverReport? ReceiverReport { get; private set; }
+    public RTCPFeedback? Feedback { get; set; }
 }
 
 public class RTCPReceiverReport
 {
-    public List<ReceptionReportSample> ReceptionReports { get; init; } = [];
+    private RTCPReceiverReport() { }
+
+    public List<ReceptionReportSample>? ReceptionReports;
 }
 
 public class ReceptionReportSample
 {
+    private ReceptionReportSample() { }
+
     /// <summary>
     /// Lost share since the previous report, in 1/256 units.
     /// </summary>
-    public byte FractionLost { get; init; }
+    public byte FractionLost;
     /// <summary>
     /// Middle 32 bits of the NTP time of the last sender report, 0 when none arrived.
     /// </summary>
-    public uint LastSenderReportTimestamp { get; init; }
+    public uint LastSenderReportTimestamp;
     /// <summary>
     /// Delay between that sender report and this report, in 1/65536 s.
     /// </summary>
-    public uint DelaySinceLastSenderReport { get; init; }
+    public uint DelaySinceLastSenderReport;
 }
 
 public class RTCPFeedback
 {
-    public RTCPHeader Header { get; init; } = new();
+    private RTCPFeedback() { }
+
+    public RTCPHeader? Header;
 }
 
 public class RTCPHeader
 {
-    public RTCPReportTypesEnum PacketType { get; init; }
-    public PSFBFeedbackTypesEnum PayloadFeedbackMessageType { get; init; }
+    private RTCPHeader() { }
+
+    public RTCPReportTypesEnum PacketType { get; private set; }
+    public PSFBFeedbackTypesEnum PayloadFeedbackMessageType { get; private set; }
 }
 
 public class RTCPSession
 {
     private static readonly DateTime NtpEpoch = new(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+
+    private RTCPSession() { }
 
     /// <summary>
     /// The middle 32 bits of the NTP timestamp for a local time: low 16 bits of the seconds since

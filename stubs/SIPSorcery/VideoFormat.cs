@@ -4,7 +4,7 @@ namespace SIPSorceryMedia.Abstractions;
 
 public enum VideoCodecsEnum
 {
-    H264
+    H264 = 9
 }
 
 public struct VideoFormat
@@ -17,15 +17,15 @@ public struct VideoFormat
         Parameters = parameters;
     }
 
-    public VideoCodecsEnum Codec { get; }
+    internal VideoCodecsEnum Codec { get; }
     /// <summary>
     /// The RTP payload type the format is offered under.
     /// </summary>
-    public int FormatID { get; }
-    public int ClockRate { get; }
+    internal int FormatID { get; }
+    internal int ClockRate { get; }
     /// <summary>
     /// The a=fmtp parameters, e.g. "packetization-mode=1".
     /// </summary>
-    public string? Parameters { get; }
-    public string FormatName => Codec.ToString();
+    internal string? Parameters { get; }
+    internal string FormatName => Codec.ToString();
 }

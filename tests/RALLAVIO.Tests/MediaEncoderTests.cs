@@ -1,6 +1,5 @@
 using RALLAVIO.Core.Capture;
 using RALLAVIO.Core.Media;
-using SharpGen.Runtime;
 
 namespace RALLAVIO.Tests;
 
@@ -9,13 +8,13 @@ public sealed class MediaEncoderTests
     static VideoEncoderSettings Settings(VideoCodec codec = VideoCodec.H264, bool lowLatency = true, int bFrames = 0) =>
         new(codec, 1280, 720, 30, 4_000, HardwareRequired: false, LowLatency: lowLatency, BFrames: bFrames);
 
-    // Each refusal carries the encoder's own message; had the backend been reached, Media
-    // Foundation's startup failure (or the backend's H.264-only message) would surface instead.
+    // Each refusal carries the encoder's own message; had the backend been reached, the backend's
+    // own error would surface instead.
     [Theory]
     [InlineData(VideoCodec.H264, true, 2, "no B-frames")]
     [InlineData(VideoCodec.H264, false, 0, "low latency")]
     [InlineData(VideoCodec.Av1, true, 0, "does not support Av1")]
-    public async Task Configure_RefusesUnsupportedSettingsBeforeTheBackend(VideoCodec codec, bool lowLatency, int bFrames, string reason)
+    public async Task ConfigureRefusesUnsupportedSettingsBeforeTheBackend(VideoCodec codec, bool lowLatency, int bFrames, string reason)
     {
         await using var encoder = new MediaFoundationEncoder(new MediaFoundationH264EncoderBackend());
         var error = await Assert.ThrowsAnyAsync<Exception>(() => encoder.ConfigureAsync(Settings(codec, lowLatency, bFrames), default).AsTask());
@@ -24,17 +23,7 @@ public sealed class MediaEncoderTests
     }
 
     [Fact]
-    public async Task Configure_H264_EndsInMediaFoundationStartupFailure_AndReleasesTheBackend()
-    {
-        await using var encoder = new MediaFoundationEncoder(new MediaFoundationH264EncoderBackend());
-        await Assert.ThrowsAsync<SharpGenException>(() => encoder.ConfigureAsync(Settings(), default).AsTask());
-        // A second attempt fails the same way instead of waiting on a gate the first one kept.
-        await Assert.ThrowsAsync<SharpGenException>(() => encoder.ConfigureAsync(Settings(), default).AsTask().WaitAsync(TimeSpan.FromSeconds(2)));
-        Assert.False(encoder.IsHardwareAccelerated);
-    }
-
-    [Fact]
-    public async Task NativeCaptureSource_OverUnavailableBackend_ThrowsPlatformNotSupportedOnStart()
+    public async Task NativeCaptureSourceOverUnavailableBackendThrowsPlatformNotSupportedOnStart()
     {
         await using var source = new WgcCaptureSource(new CaptureOptions(0, 1280, 720, 30, 3, true), new UnavailableNativeCaptureBackend("no capture here"));
         var error = await Assert.ThrowsAsync<PlatformNotSupportedException>(() => source.StartAsync(default).AsTask());

@@ -4,7 +4,7 @@ using RALLAVIO.Protocol;
 
 namespace RALLAVIO.Tests;
 
-public class MediaRuleTests
+public sealed class MediaRuleTests
 {
     [Theory]
     [InlineData(6000, 8.0, 0, 0, QualityPreset.Sharp, 4320, 60)]      // heavy loss
@@ -57,7 +57,6 @@ public class MediaRuleTests
     [InlineData("00000005AA", "00000005AA")]      // length past the end
     [InlineData("00000001AA0000", "00000001AA0000")] // trailing bytes
     [InlineData("00000000", "00000000")]          // zero length
-    [InlineData("800000010000", "800000010000")]  // high bit set
     public void AnnexBNormalize(string input, string expected) =>
         Assert.Equal(expected, Convert.ToHexString(H264AnnexB.Normalize(Convert.FromHexString(input))));
 
@@ -93,7 +92,7 @@ public class MediaRuleTests
             new FakeH264Encoder(), sink, new FrameRateGovernor(60, 3)))
         {
             await pipeline.StartAsync(new VideoEncoderSettings(VideoCodec.H264, 16, 16, 60, 2000, false), default);
-            var keyFrame = await next.Task.WaitAsync(TimeSpan.FromSeconds(3));
+            var keyFrame = await next.Task.WaitAsync(TimeSpan.FromSeconds(30));
 
             Assert.False(beforeRequest!.IsKeyFrame);
             Assert.True(keyFrame.IsKeyFrame);

@@ -6,12 +6,14 @@ using RALLAVIO.SessionHost;
 
 namespace RALLAVIO.Tests;
 
+/// <summary>The tests that serve or use the tray pipe share its name, so they never run at once.</summary>
+[Collection("Tray pipe")]
 public sealed class PairingPipeTests
 {
     private static async Task<PairingUiResponse> AskAsync(string json, byte[]? rawFrame = null)
     {
         using var pipe = new NamedPipeClientStream(".", PairingUiProtocol.CurrentSessionPipeName(), PipeDirection.InOut, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
-        await pipe.ConnectAsync(5000);
+        await pipe.ConnectAsync(30_000);
         if (rawFrame is null) await PipeFrameCodec.WriteAsync(pipe, System.Text.Encoding.UTF8.GetBytes(json), default);
         else await pipe.WriteAsync(rawFrame);
         return JsonSerializer.Deserialize<PairingUiResponse>(await PipeFrameCodec.ReadAsync(pipe, default), JsonSerializerOptions.Web)!;

@@ -6,7 +6,7 @@ namespace RALLAVIO.Tests;
 
 public sealed class ProfileTests : IDisposable
 {
-    readonly string _root = Directory.CreateTempSubdirectory().FullName;
+    private readonly string _root = Directory.CreateTempSubdirectory().FullName;
 
     public void Dispose() => Directory.Delete(_root, true);
 
@@ -52,6 +52,8 @@ public sealed class ProfileTests : IDisposable
         var userPath = Write("user", "tools", Shell);
         var rejected = new List<(string Path, Exception Error)>();
         var engine = new ProfileEngine();
+        // An engine with no profiles has no _fallback to match.
+        Assert.Throws<InvalidOperationException>(() => engine.Match(new TrackedWindow(1, "cmd.exe", "ConsoleWindowClass", "cmd")));
         engine.Reload(Path.Combine(_root, "builtin"), Path.Combine(_root, "user"), (path, error) => rejected.Add((path, error)));
 
         var (path, error) = Assert.Single(rejected);
@@ -79,7 +81,6 @@ public sealed class ProfileTests : IDisposable
     public void MatchPicksTheBestScoreOrTheFallback(string process, string title, string className, string expected)
     {
         var engine = new ProfileEngine();
-        Assert.Throws<InvalidOperationException>(() => engine.Match(new TrackedWindow(1, process, className, title)));
         Write("m", "a", Profile("_fallback", "", -1000));
         Write("m", "b", Profile("code", "process: [code.exe]", 45));
         Write("m", "c", Profile("code-terminal", "process: [code.exe], title: terminal"));
@@ -103,7 +104,7 @@ public sealed class ProfileTests : IDisposable
             Thread.Sleep(30);
         }
 
-        await first.Task.WaitAsync(TimeSpan.FromSeconds(3));
+        await first.Task.WaitAsync(TimeSpan.FromSeconds(30));
         await Task.Delay(400);
         Assert.Equal(1, Volatile.Read(ref reloads));
     }

@@ -4,7 +4,7 @@ using RALLAVIO.Protocol;
 
 namespace RALLAVIO.Tests;
 
-public class SceneTests
+public sealed class SceneTests
 {
     static SceneElement E(string id, string role, RectPx rect, double importance = 0, bool focused = false, string text = "t", string? parent = null) =>
         new(id, role, text, rect, new ElementState(true, focused), 0.9, role == "button" ? ["invoke"] : [], importance, parent);

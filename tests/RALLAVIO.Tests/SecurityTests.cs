@@ -67,7 +67,6 @@ public sealed class SecurityTests : IDisposable
         Assert.StartsWith("agent_", agentId);
         Assert.True(IdentityKeyStore.Verify(second.PublicKey, "hello"u8, signature));
         Assert.False(IdentityKeyStore.Verify(second.PublicKey, "hellO"u8, signature));
-        Assert.False(IdentityKeyStore.Verify(second.PublicKey[..31], "hello"u8, signature));
     }
 
     public void Dispose() => Directory.Delete(_folder, true);

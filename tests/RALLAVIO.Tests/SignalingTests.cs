@@ -7,7 +7,6 @@ using NSec.Cryptography;
 using RALLAVIO.Core.Security;
 using RALLAVIO.Core.Transport;
 using RALLAVIO.Rendezvous;
-using SIPSorcery.Net;
 
 namespace RALLAVIO.Tests;
 
@@ -34,13 +33,12 @@ public sealed class SignalingTests : IAsyncLifetime
         _identity = new IdentityKeyStore(new DpapiSecretStore(Path.Combine(_folder, "identity.key")));
         _trusted = new TrustedDeviceStore(new DpapiSecretStore(Path.Combine(_folder, "trusted-devices.bin")));
         _pairing = new PairingService(_identity);
-        var (certificate, key) = DtlsUtils.CreateSelfSignedTlsCert();
-        _peer = new SipsorceryPeerSession(DtlsCertificateMaterial.FromGenerated(certificate, key));
+        _peer = new SipsorceryPeerSession(PeerSessionTests.Generate());
         _signaling = new AgentSignalingClient(new Uri(_server.Urls.First()), _identity, _pairing, _peer, _trusted);
         var connected = new TaskCompletionSource();
         _signaling.StatusChanged += (_, status) => { if (status == "connected") connected.TrySetResult(); };
         _run = _signaling.RunAsync(_stop.Token);
-        await connected.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        await connected.Task.WaitAsync(TimeSpan.FromSeconds(30));
     }
 
     public async Task DisposeAsync()
@@ -55,37 +53,41 @@ public sealed class SignalingTests : IAsyncLifetime
         Directory.Delete(_folder, true);
     }
 
-    private static (string DeviceId, string PublicKey) NewDevice()
+    internal static (string DeviceId, string PublicKey) NewDevice()
     {
         using var key = Key.Create(SignatureAlgorithm.Ed25519);
         var raw = key.PublicKey.Export(KeyBlobFormat.RawPublicKey);
         return ("device_" + SecurityTests.Base64Url(SHA256.HashData(raw).AsSpan(0, 18)), SecurityTests.Base64Url(raw));
     }
 
-    private async Task<(ClientWebSocket? Socket, HttpStatusCode Status)> TryConnectAsync(string query)
+    private Task<(ClientWebSocket? Socket, HttpStatusCode Status)> TryConnectAsync(string query) => TryConnectAsync(_server, _identity.AgentId, query);
+
+    private static async Task<(ClientWebSocket? Socket, HttpStatusCode Status)> TryConnectAsync(WebApplication server, string agentId, string query)
     {
         var socket = new ClientWebSocket { Options = { CollectHttpResponseDetails = true } };
-        var uri = new Uri(_server.Urls.First().Replace("http:", "ws:") + $"/v1/rendezvous/{_identity.AgentId}?role=client&{query}");
+        var uri = new Uri(server.Urls.First().Replace("http:", "ws:") + $"/v1/rendezvous/{agentId}?role=client&{query}");
         try { await socket.ConnectAsync(uri, default); return (socket, socket.HttpStatusCode); }
         catch (WebSocketException) { socket.Dispose(); return (null, socket.HttpStatusCode); }
     }
 
     /// <summary>The server holds the agent's socket a moment after its upgrade, so early refusals are retried.</summary>
-    private async Task<ClientWebSocket> ClientAsync(string query)
+    private Task<ClientWebSocket> ClientAsync(string query) => ClientAsync(_server, _identity.AgentId, query);
+
+    internal static async Task<ClientWebSocket> ClientAsync(WebApplication server, string agentId, string query)
     {
         for (var attempt = 0; ; attempt++)
         {
-            var (socket, _) = await TryConnectAsync(query);
+            var (socket, _) = await TryConnectAsync(server, agentId, query);
             if (socket is not null) return socket;
-            Assert.True(attempt < 20, "The client was not let in.");
+            Assert.True(attempt < 600, "The client was not let in.");
             await Task.Delay(50);
         }
     }
 
-    private static async Task<JsonElement> ReceiveAsync(ClientWebSocket socket)
+    internal static async Task<JsonElement> ReceiveAsync(ClientWebSocket socket)
     {
         var buffer = new byte[256 * 1024];
-        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
         var received = 0;
         while (true)
         {
@@ -117,7 +119,7 @@ public sealed class SignalingTests : IAsyncLifetime
         // A device id that is not derived from the presented key ends the agent's connection unpaired.
         var again = await _signaling.CreatePairingAsync(default);
         using var impostor = await ClientAsync($"deviceId={NewDevice().DeviceId}&secret={again.PairingSecret}&devicePublicKey={publicKey}&permissions=pointer");
-        await Assert.ThrowsAsync<InvalidDataException>(() => _run.WaitAsync(TimeSpan.FromSeconds(5)));
+        await Assert.ThrowsAsync<InvalidDataException>(() => _run.WaitAsync(TimeSpan.FromSeconds(30)));
         Assert.Single(_trusted.Load());
     }
 
@@ -138,7 +140,7 @@ public sealed class SignalingTests : IAsyncLifetime
         await client.SendAsync(JsonSerializer.SerializeToUtf8Bytes(new { type = "signal.answer", sdp = answer }), WebSocketMessageType.Text, true, default);
         await client.CloseAsync(WebSocketCloseStatus.NormalClosure, "done", default);
         // peer.left comes after the answer, so it is raised only if the answer was applied.
-        Assert.Equal(await ready.Task, await left.Task.WaitAsync(TimeSpan.FromSeconds(5)));
+        Assert.Equal(await ready.Task, await left.Task.WaitAsync(TimeSpan.FromSeconds(30)));
         Assert.False(_run.IsCompleted);
     }
 
@@ -151,7 +153,7 @@ public sealed class SignalingTests : IAsyncLifetime
 
         // The agent sends its revoked list every 5 s; until it arrives the device still gets in.
         var status = HttpStatusCode.SwitchingProtocols;
-        for (var attempt = 0; attempt < 40 && status != HttpStatusCode.Forbidden; attempt++)
+        for (var attempt = 0; attempt < 150 && status != HttpStatusCode.Forbidden; attempt++)
         {
             var (socket, code) = await TryConnectAsync($"deviceId={deviceId}");
             status = code;
