@@ -13,7 +13,7 @@ public static class MediaFactory
 {
     // MF_VERSION: MF_SDK_VERSION (0x0002) in the high word, MF_API_VERSION (0x0070) in the low word.
     private const uint MfVersion = 0x0002_0070;
-    private const uint MfStartupFull = 0, MfStartupLite = 1;
+    private const uint MfStartupFull = 0;
 
     [DllImport("mfplat.dll", EntryPoint = "MFStartup", ExactSpelling = true)]
     private static extern int NativeStartup(uint version, uint flags);
@@ -21,8 +21,10 @@ public static class MediaFactory
     [DllImport("mfplat.dll", EntryPoint = "MFShutdown", ExactSpelling = true)]
     private static extern int NativeShutdown();
 
-    public static Result MFStartup(bool useLightVersion = false) =>
-        CallPlatform(() => NativeStartup(MfVersion, useLightVersion ? MfStartupLite : MfStartupFull));
+    /// <summary>
+    /// The full startup, the one the backend asks for.
+    /// </summary>
+    public static Result MFStartup(bool useLightVersion = false) => CallPlatform(() => NativeStartup(MfVersion, MfStartupFull));
 
     public static Result MFShutdown() => CallPlatform(NativeShutdown);
 
@@ -34,11 +36,11 @@ public static class MediaFactory
     }
 
     public static IMFDXGIDeviceManager MFCreateDXGIDeviceManager() => throw Unbound();
-    public static IMFActivateCollection MFTEnumEx(Guid category, uint flags, RegisterTypeInfo inputType, RegisterTypeInfo outputType) => throw Unbound();
+    public static IMFActivateCollection MFTEnumEx(Guid guidCategory, uint flags, RegisterTypeInfo? inputType, RegisterTypeInfo? outputType) => throw Unbound();
     public static IMFMediaType MFCreateMediaType() => throw Unbound();
-    public static Result MFSetAttributeSize(IMFAttributes attributes, Guid key, uint width, uint height) => throw Unbound();
-    public static Result MFSetAttributeRatio(IMFAttributes attributes, Guid key, uint numerator, uint denominator) => throw Unbound();
-    public static IMFMediaBuffer MFCreateDXGISurfaceBuffer(Guid riid, ComObject surface, uint subresourceIndex, bool bottomUpWhenLinear) => throw Unbound();
+    public static Result MFSetAttributeSize(IMFAttributes attributes, Guid guidKey, uint width, uint height) => throw Unbound();
+    public static Result MFSetAttributeRatio(IMFAttributes attributes, Guid guidKey, uint numerator, uint denominator) => throw Unbound();
+    public static IMFMediaBuffer MFCreateDXGISurfaceBuffer(Guid riid, IUnknown surface, uint subresourceIndex, RawBool bottomUpWhenLinear) => throw Unbound();
     public static IMFSample MFCreateSample() => throw Unbound();
     public static IMFMediaBuffer MFCreateMemoryBuffer(int maxLength) => throw Unbound();
 
@@ -86,18 +88,21 @@ public static class MediaTypeAttributeKeys
 /// <summary>MFT_MESSAGE_TYPE values the backend sends.</summary>
 public enum TMessageType
 {
-    SetD3DManager = 0x00000002,
-    NotifyBeginStreaming = 0x10000000,
-    NotifyEndStreaming = 0x10000001,
-    NotifyEndOfStream = 0x10000002,
-    NotifyStartOfStream = 0x10000003,
+    MessageSetD3DManager = 0x00000002,
+    MessageNotifyBeginStreaming = 0x10000000,
+    MessageNotifyEndStreaming = 0x10000001,
+    MessageNotifyEndOfStream = 0x10000002,
+    MessageNotifyStartOfStream = 0x10000003,
 }
 
 [Flags]
-public enum OutputStreamInfoFlags { None = 0, ProvidesSamples = 0x100 }
+public enum OutputStreamInfoFlags { OutputStreamProvidesSamples = 0x100 }
 
 [Flags]
 public enum ProcessOutputFlags { None = 0 }
+
+/// <summary>Only the type: the backend discards the status ProcessOutput reports.</summary>
+public enum ProcessOutputStatus { }
 
 public struct RegisterTypeInfo
 {
@@ -107,40 +112,37 @@ public struct RegisterTypeInfo
 
 public struct OutputStreamInfo
 {
-    public OutputStreamInfoFlags Flags;
+    public int Flags;
     public int Size;
-    public int Alignment;
 }
 
 public struct OutputDataBuffer
 {
     public int StreamID;
     public IMFSample? Sample;
-    public int Status;
     public IMFCollection? Events;
 }
 
 public class IMFAttributes(nint nativePtr) : ComObject(nativePtr)
 {
-    public string GetString(Guid key) => throw MediaFactory.Unbound();
-    public Result Set(Guid key, Guid value) => throw MediaFactory.Unbound();
-    public Result Set(Guid key, uint value) => throw MediaFactory.Unbound();
-    public Result Set(Guid key, bool value) => throw MediaFactory.Unbound();
+    public string GetString(Guid guidKey) => throw MediaFactory.Unbound();
+    public Result Set(Guid guidKey, Guid value) => throw MediaFactory.Unbound();
+    public Result Set(Guid guidKey, uint value) => throw MediaFactory.Unbound();
+    public Result Set(Guid guidKey, bool value) => throw MediaFactory.Unbound();
 }
 
 public class IMFActivate(nint nativePtr) : IMFAttributes(nativePtr)
 {
-    public Result ActivateObject<T>(out T? result) where T : ComObject => throw MediaFactory.Unbound();
+    public Result ActivateObject<T>(out T? @object) where T : ComObject => throw MediaFactory.Unbound();
 }
 
 /// <summary>The activation objects MFTEnumEx returns; disposing the collection releases them all.</summary>
-public sealed class IMFActivateCollection : IEnumerable<IMFActivate>, IDisposable
+public class IMFActivateCollection : IEnumerable<IMFActivate>, IDisposable
 {
-    private readonly IMFActivate[] _items;
-    internal IMFActivateCollection(IMFActivate[] items) => _items = items;
-    public IEnumerator<IMFActivate> GetEnumerator() => ((IEnumerable<IMFActivate>)_items).GetEnumerator();
+    private IMFActivateCollection() { }
+    public IEnumerator<IMFActivate> GetEnumerator() => throw MediaFactory.Unbound();
     System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
-    public void Dispose() { foreach (var item in _items) item.Dispose(); }
+    public void Dispose() => throw MediaFactory.Unbound();
 }
 
 public class IMFMediaType(nint nativePtr) : IMFAttributes(nativePtr);
@@ -164,7 +166,7 @@ public class IMFMediaBuffer(nint nativePtr) : ComObject(nativePtr)
 
 public class IMFDXGIDeviceManager(nint nativePtr) : ComObject(nativePtr)
 {
-    public Result ResetDevice(ComObject device) => throw MediaFactory.Unbound();
+    public Result ResetDevice(ComObject direct3D11Device) => throw MediaFactory.Unbound();
 }
 
 public class IMFTransform(nint nativePtr) : ComObject(nativePtr)
@@ -174,5 +176,5 @@ public class IMFTransform(nint nativePtr) : ComObject(nativePtr)
     public void SetInputType(int inputStreamId, IMFMediaType type, int flags) => throw MediaFactory.Unbound();
     public void ProcessInput(int inputStreamId, IMFSample sample, int flags) => throw MediaFactory.Unbound();
     public OutputStreamInfo GetOutputStreamInfo(int outputStreamId) => throw MediaFactory.Unbound();
-    public Result ProcessOutput(ProcessOutputFlags flags, int outputBufferCount, ref OutputDataBuffer outputSamples, out int status) => throw MediaFactory.Unbound();
+    public Result ProcessOutput(ProcessOutputFlags flags, int outputBufferCount, ref OutputDataBuffer outputSamples, out ProcessOutputStatus status) => throw MediaFactory.Unbound();
 }

@@ -102,15 +102,15 @@ public sealed class MediaFoundationH264EncoderBackend : IMediaFoundationEncoderB
 				_dxgiManager.ResetDevice(_graphics.Device).CheckError();
 				// The DXGI manager must be attached before media types are set so the encoder can
 				// accept GPU surfaces.
-				transform.ProcessMessage(TMessageType.SetD3DManager, (nuint)_dxgiManager.NativePointer);
+				transform.ProcessMessage(TMessageType.MessageSetD3DManager, (nuint)_dxgiManager.NativePointer);
 				_gpuConverter = new GpuNv12Converter(_graphics);
 			}
 			// The output type is set before the input type, as H.264 encoders generally require.
 			ConfigureMediaTypes(transform, settings);
 			ConfigureCodecApi(transform, settings);
 			// Streaming must begin only after both media types and codec options are in place.
-			transform.ProcessMessage(TMessageType.NotifyBeginStreaming, 0);
-			transform.ProcessMessage(TMessageType.NotifyStartOfStream, 0);
+			transform.ProcessMessage(TMessageType.MessageNotifyBeginStreaming, 0);
+			transform.ProcessMessage(TMessageType.MessageNotifyStartOfStream, 0);
 			return true;
 		}
 		catch (Exception ex) when (ex is global::SharpGen.Runtime.SharpGenException or NotSupportedException or OutOfMemoryException
@@ -186,9 +186,9 @@ public sealed class MediaFoundationH264EncoderBackend : IMediaFoundationEncoderB
 		// These options are best-effort: encoders that ignore them still run with the media-type
 		// bitrate.
 		_ = codec.TrySet(CodecApi.LowLatencyMode, true);
-		_ = codec.TrySet(CodecApi.MeanBitRate, checked(settings.BitrateKbps * 1000));
+		_ = codec.TrySet(CodecApi.MeanBitRate, checked((uint)(settings.BitrateKbps * 1000)));
 		// Zero B-frames keeps output in capture order with no reordering delay.
-		_ = codec.TrySet(CodecApi.BPictureCount, 0);
+		_ = codec.TrySet(CodecApi.BPictureCount, 0u);
 	}
 
 	/// <inheritdoc />
@@ -203,7 +203,7 @@ public sealed class MediaFoundationH264EncoderBackend : IMediaFoundationEncoderB
 			if (forceKeyFrame)
 			{
 				using var codec = CodecApi.TryCreate(transform);
-				_ = codec?.TrySet(CodecApi.ForceKeyFrame, true);
+				_ = codec?.TrySet(CodecApi.ForceKeyFrame, 1u);
 			}
 			transform.ProcessInput(0, input, 0);
 			byte[]? encoded = PullOutput(transform, settings);
@@ -267,7 +267,7 @@ public sealed class MediaFoundationH264EncoderBackend : IMediaFoundationEncoderB
 	private static byte[]? PullOutput(IMFTransform transform, VideoEncoderSettings settings)
 	{
 		OutputStreamInfo info = transform.GetOutputStreamInfo(0);
-		bool providesSamples = info.Flags.HasFlag(OutputStreamInfoFlags.ProvidesSamples);
+		bool providesSamples = (info.Flags & (int)OutputStreamInfoFlags.OutputStreamProvidesSamples) != 0;
 		IMFSample? supplied = null;
 		if (!providesSamples)
 		{
@@ -332,7 +332,7 @@ public sealed class MediaFoundationH264EncoderBackend : IMediaFoundationEncoderB
 			using var codec = CodecApi.TryCreate(_transform ?? throw new InvalidOperationException("The H.264 encoder is not configured."));
 			// The stored bitrate changes only after the encoder accepts it, so a failed update
 			// leaves the previous value in place.
-			if (codec is null || !codec.TrySet(CodecApi.MeanBitRate, checked(bitrateKbps * 1000)))
+			if (codec is null || !codec.TrySet(CodecApi.MeanBitRate, checked((uint)(bitrateKbps * 1000))))
 				throw new NotSupportedException(_transformName + " does not support dynamic bitrate updates.");
 			_bitrateKbps = bitrateKbps;
 		}
@@ -354,7 +354,7 @@ public sealed class MediaFoundationH264EncoderBackend : IMediaFoundationEncoderB
 		{
 			// End-of-stream messages are best-effort; the transform is released even if it rejects
 			// them.
-			try { _transform.ProcessMessage(TMessageType.NotifyEndOfStream, 0); _transform.ProcessMessage(TMessageType.NotifyEndStreaming, 0); }
+			try { _transform.ProcessMessage(TMessageType.MessageNotifyEndOfStream, 0); _transform.ProcessMessage(TMessageType.MessageNotifyEndStreaming, 0); }
 			catch (global::SharpGen.Runtime.SharpGenException) { }
 			_transform.Dispose(); _transform = null;
 		}
