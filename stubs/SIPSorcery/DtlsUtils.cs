@@ -1,7 +1,6 @@
 // Stand-in for SIPSorcery's DTLS certificate helpers (the SIPSorcery package is not served here).
-// CreateSelfSignedTlsCert makes a real self-signed ECDSA P-256 (or RSA 2048) certificate with
-// BouncyCastle, and Fingerprint is the SHA-256 digest of a certificate's DER as the SDP
-// a=fingerprint line carries it.
+// CreateSelfSignedTlsCert makes a real self-signed ECDSA P-256 certificate with BouncyCastle, and
+// Fingerprint is the SHA-256 digest of a certificate's DER as the SDP a=fingerprint line carries it.
 using System.Security.Cryptography;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Asn1.X9;
@@ -10,10 +9,8 @@ using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto.Operators;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Math;
-using Org.BouncyCastle.Security;
 using Org.BouncyCastle.Tls;
 using Org.BouncyCastle.Tls.Crypto;
-using Org.BouncyCastle.Tls.Crypto.Impl.BC;
 using Org.BouncyCastle.Utilities;
 using Org.BouncyCastle.X509;
 
@@ -42,13 +39,14 @@ public class RTCDtlsFingerprint
 
 public class DtlsUtils
 {
+    /// <summary>
+    /// The ECDSA certificate the agent asks for; no caller asks for RSA.
+    /// </summary>
     public static (Certificate certificate, AsymmetricKeyParameter privateKey) CreateSelfSignedTlsCert(TlsCrypto crypto, bool useRsa = false)
     {
         var random = crypto.SecureRandom;
-        IAsymmetricCipherKeyPairGenerator keys = useRsa ? new RsaKeyPairGenerator() : new ECKeyPairGenerator("EC");
-        keys.Init(useRsa
-            ? new RsaKeyGenerationParameters(BigInteger.ValueOf(0x10001), random, 2048, 25)
-            : new ECKeyGenerationParameters(X9ObjectIdentifiers.Prime256v1, random));
+        var keys = new ECKeyPairGenerator("EC");
+        keys.Init(new ECKeyGenerationParameters(X9ObjectIdentifiers.Prime256v1, random));
         var pair = keys.GenerateKeyPair();
         var name = new X509Name("CN=WebRTC");
         var generator = new X509V3CertificateGenerator();
@@ -59,7 +57,7 @@ public class DtlsUtils
         generator.SetNotBefore(DateTime.UtcNow.Date.AddDays(-1));
         generator.SetNotAfter(DateTime.UtcNow.Date.AddDays(30));
         generator.SetPublicKey(pair.Public);
-        var certificate = generator.Generate(new Asn1SignatureFactory(useRsa ? "SHA256WITHRSA" : "SHA256WITHECDSA", pair.Private, random));
+        var certificate = generator.Generate(new Asn1SignatureFactory("SHA256WITHECDSA", pair.Private, random));
         var chain = new Certificate([crypto.CreateCertificate(certificate.GetEncoded())]);
         return (chain, pair.Private);
     }
