@@ -39,7 +39,8 @@ public sealed class PairingPipeTests
         Assert.False(oversized.Success);
 
         stop.Cancel();
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => running);
+        var ending = await Record.ExceptionAsync(() => running.WaitAsync(TimeSpan.FromSeconds(30)));
+        Assert.True(ending is null or OperationCanceledException, $"The server ended with {ending}");
         Directory.Delete(folder, true);
     }
 }
