@@ -1,3 +1,4 @@
+using System.Buffers.Text;
 using System.Security.Cryptography;
 using NSec.Cryptography;
 
@@ -29,7 +30,7 @@ public sealed class IdentityKeyStore : IDisposable
         CryptographicOperations.ZeroMemory(stored);
         PublicKey = _key.PublicKey.Export(KeyBlobFormat.RawPublicKey);
         // Derived as device ids are: 18 bytes of the key's SHA-256 give 24 base64url characters.
-        AgentId = "agent_" + Convert.ToBase64String(SHA256.HashData(PublicKey).AsSpan(0, 18)).Replace('+', '-').Replace('/', '_');
+        AgentId = "agent_" + Base64Url.EncodeToString(SHA256.HashData(PublicKey).AsSpan(0, 18));
     }
 
     public string AgentId { get; }
