@@ -58,6 +58,9 @@ internal sealed class PairingUiServer
         }
 
         var responseBytes = JsonSerializer.SerializeToUtf8Bytes(response, JsonOptions);
-        await PipeFrameCodec.WriteAsync(pipe, responseBytes, cancellationToken).ConfigureAwait(false);
+        // A tray client that has already gone loses only its own answer; the server goes on to
+        // the next client.
+        try { await PipeFrameCodec.WriteAsync(pipe, responseBytes, cancellationToken).ConfigureAwait(false); }
+        catch (IOException) { }
     }
 }

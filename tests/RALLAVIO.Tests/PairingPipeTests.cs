@@ -12,6 +12,15 @@ public sealed class PairingPipeTests
 {
     private static async Task<PairingUiResponse> AskAsync(string json, byte[]? rawFrame = null)
     {
+        // Off Windows a client that connects while the server is still closing the previous
+        // connection is reset instead of waiting for the next one, so it connects again.
+        for (var attempt = 1; ; attempt++)
+            try { return await AskOnceAsync(json, rawFrame); }
+            catch (IOException) when (attempt < 50) { await Task.Delay(100); }
+    }
+
+    private static async Task<PairingUiResponse> AskOnceAsync(string json, byte[]? rawFrame)
+    {
         using var pipe = new NamedPipeClientStream(".", PairingUiProtocol.CurrentSessionPipeName(), PipeDirection.InOut, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
         await pipe.ConnectAsync(30_000);
         if (rawFrame is null) await PipeFrameCodec.WriteAsync(pipe, System.Text.Encoding.UTF8.GetBytes(json), default);
@@ -37,6 +46,10 @@ public sealed class PairingPipeTests
         Assert.Equal("Unsupported tray request.", refused.Error);
         var oversized = await AskAsync("", BitConverter.GetBytes(PipeFrameCodec.MaximumFrameBytes + 1));
         Assert.False(oversized.Success);
+        // A tray that leaves before its answer is written costs only its own connection.
+        using (var gone = new NamedPipeClientStream(".", PairingUiProtocol.CurrentSessionPipeName(), PipeDirection.InOut, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly))
+            await gone.ConnectAsync(30_000);
+        Assert.True((await AskAsync("""{"type":"pairing.create"}""")).Success);
 
         stop.Cancel();
         var ending = await Record.ExceptionAsync(() => running.WaitAsync(TimeSpan.FromSeconds(30)));
