@@ -23,6 +23,12 @@ public sealed class PeerSessionTests
 
         Assert.Equal(first.DtlsFingerprint, second.DtlsFingerprint);
         Assert.NotEqual(first.DtlsFingerprint, other.DtlsFingerprint);
+        // A stored blob whose framing holds but whose certificate bytes are corrupt is no identity.
+        var corrupt = (byte[])stored.Clone();
+        corrupt[13] ^= 0xff;
+        Assert.Null(DtlsCertificateMaterial.TryImport(corrupt));
+        stored.AsSpan(8, BitConverter.ToInt32(stored, 4)).Clear();
+        Assert.Null(DtlsCertificateMaterial.TryImport(stored));
     }
 
     [Fact]

@@ -67,6 +67,11 @@ public sealed class ProfileTests : IDisposable
     [InlineData("version: 1.0.0", "version: one")]
     [InlineData("smart_touch", "turbo")]
     [InlineData("modes:", "panels: [ { id: p }, { id: p } ]\nmodes:")]
+    [InlineData("id: tools\n", "")]
+    [InlineData("version: 1.0.0\n", "")]
+    [InlineData("modes: { default: smart_touch }\n", "")]
+    [InlineData("match: { priority: 0 }\n", "")]
+    [InlineData("match: { ", "match: { class: \"[\", ")]
     public void LoadRejectsInvalidProfiles(string from, string to)
     {
         var path = Write("builtin", "p", Profile("tools", "").Replace(from, to));
@@ -78,6 +83,7 @@ public sealed class ProfileTests : IDisposable
     [InlineData("code.exe", "Terminal - bash", "Chrome_WidgetWin_1", "code-terminal")]
     [InlineData("notepad.exe", "x", "Notepad", "notepad")]
     [InlineData("calc.exe", "Calculator", "ApplicationFrameWindow", "_fallback")]
+    [InlineData("calc.exe", "aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa!", "ApplicationFrameWindow", "_fallback")]
     public void MatchPicksTheBestScoreOrTheFallback(string process, string title, string className, string expected)
     {
         var engine = new ProfileEngine();
@@ -86,6 +92,8 @@ public sealed class ProfileTests : IDisposable
         Write("m", "c", Profile("code-terminal", "process: [code.exe], title: terminal"));
         Write("m", "d", Profile("notepad", "class: ^notepad$"));
         Write("m", "e", Profile("other-notepad", "process: [notepad.exe], title: ^$"));
+        // A pattern that runs past its time limit on a title counts as no match.
+        Write("m", "f", Profile("slow", "title: '^(a+)+$'"));
         engine.Reload(Path.Combine(_root, "m"), "");
 
         Assert.Equal(expected, engine.Match(new TrackedWindow(1, process, className, title)).Id);

@@ -103,8 +103,9 @@ public sealed class ConsoleHost : IDisposable
         }
         catch
         {
-            // Dispose releases any handles opened so far before the original exception is
-            // rethrown.
+            // A child that was already created is terminated, and Dispose releases any handles
+            // opened so far, before the original exception is rethrown.
+            process.Kill();
             process.Dispose();
             throw;
         }

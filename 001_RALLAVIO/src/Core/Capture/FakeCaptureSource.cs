@@ -51,9 +51,11 @@ public sealed class FakeCaptureSource : ICaptureSource, IAsyncDisposable
         await _stop.CancelAsync().ConfigureAwait(false);
         // Cancellation ends the timer loop with OperationCanceledException, which is expected here
         // and swallowed.
+        // A loop that failed still has its error thrown here, after the state is cleared so the
+        // source can start again.
         try { await _loop.WaitAsync(cancellationToken).ConfigureAwait(false); }
         catch (OperationCanceledException) { }
-        _stop.Dispose(); _stop = null; _loop = null;
+        finally { _stop.Dispose(); _stop = null; _loop = null; }
     }
     public async ValueTask DisposeAsync() => await StopAsync(CancellationToken.None).ConfigureAwait(false);
 }

@@ -287,6 +287,8 @@ public sealed class MediaFoundationH264EncoderBackend : IMediaFoundationEncoderB
 			supplied?.Dispose();
 			return null;
 		}
+		// Any other failure releases the caller-supplied sample before it is thrown.
+		if (result.Failure) { DetachAlias(output.Sample, supplied); supplied?.Dispose(); }
 		result.CheckError();
 		// A caller-supplied sample takes precedence because the encoder writes into it; otherwise
 		// the encoder's own sample is used.
@@ -401,7 +403,7 @@ internal sealed class GpuNv12Converter : IDisposable
 		};
 		using ID3D11VideoProcessorEnumerator enumerator = _videoDevice.CreateVideoProcessorEnumerator(desc);
 		using ID3D11VideoProcessor processor = _videoDevice.CreateVideoProcessor(enumerator, 0);
-		var outputDesc = checked(new Texture2DDescription(Vortice.DXGI.Format.NV12, (uint)outputWidth, (uint)outputHeight, 1, 0, BindFlags.RenderTarget,
+		var outputDesc = checked(new Texture2DDescription(Vortice.DXGI.Format.NV12, (uint)outputWidth, (uint)outputHeight, 1, 1, BindFlags.RenderTarget,
 			ResourceUsage.Default, CpuAccessFlags.None, 1, 0, ResourceOptionFlags.None));
 		// The caller owns the returned texture; it is disposed here only if the conversion fails.
 		ID3D11Texture2D texture = _graphics.Device.CreateTexture2D(outputDesc);

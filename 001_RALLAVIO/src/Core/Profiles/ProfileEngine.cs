@@ -77,30 +77,44 @@ public sealed class ProfileEngine
         }
         if (match.Class is not null)
         {
-            // The 50 ms timeout makes a slow pattern throw RegexMatchTimeoutException instead of
-            // blocking the caller.
-            if (!Regex.IsMatch(window.ClassName, match.Class, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(50))) return NoMatch;
+            if (!IsMatch(window.ClassName, match.Class)) return NoMatch;
             score += 30;
         }
         if (match.Title is not null)
         {
-            if (!Regex.IsMatch(window.Title, match.Title, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(50))) return NoMatch;
+            if (!IsMatch(window.Title, match.Title)) return NoMatch;
             score += 50;
         }
         return score;
     }
+    /// <summary>
+    /// The 50 ms timeout keeps a slow pattern from blocking the caller; a pattern that runs out of
+    /// time counts as no match, so the other profiles and the fallback still apply.
+    /// </summary>
+    private static bool IsMatch(string input, string pattern)
+    {
+        try { return Regex.IsMatch(input, pattern, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(50)); }
+        catch (RegexMatchTimeoutException) { return false; }
+    }
     private static void Validate(AppProfile profile)
     {
-        if (!Regex.IsMatch(profile.Id, "^[a-z0-9._-]+$", RegexOptions.CultureInvariant)) throw new InvalidDataException("Invalid RALLAVIO profile id.");
+        // The deserializer leaves a missing member null, and each check below counts null as invalid.
+        if (!Regex.IsMatch(profile.Id ?? "", "^[a-z0-9._-]+$", RegexOptions.CultureInvariant)) throw new InvalidDataException("Invalid RALLAVIO profile id.");
         // A two-part version such as "1.2" becomes "1.2.0"; Version.TryParse already accepts it,
         // so this only changes the string tested.
-        var rawVersion = profile.Version; var acceptedVersion = rawVersion.Count(character => character == '.') == 1 ? rawVersion + ".0" : rawVersion;
+        var rawVersion = profile.Version ?? ""; var acceptedVersion = rawVersion.Count(character => character == '.') == 1 ? rawVersion + ".0" : rawVersion;
         if (!Version.TryParse(acceptedVersion, out _)) throw new InvalidDataException("Invalid RALLAVIO profile version.");
+        if (profile.Match is null) throw new InvalidDataException("RALLAVIO profile match is missing.");
+        // Patterns are parsed here, so a malformed one rejects its profile instead of failing every
+        // later match.
+        foreach (var pattern in new[] { profile.Match.Class, profile.Match.Title }.OfType<string>())
+            try { _ = new Regex(pattern); }
+            catch (ArgumentException exception) { throw new InvalidDataException("Invalid RALLAVIO profile match pattern.", exception); }
         if (profile.Panels.Select(panel => panel.Id).Distinct(StringComparer.Ordinal).Count() != profile.Panels.Count) throw new InvalidDataException("RALLAVIO panel ids must be unique.");
         // Built-in profiles are exempt; user profiles are rejected if any action at any depth has
         // a "shell" key.
         if (profile.Origin == ProfileOrigin.User && ContainsShell(profile)) throw new InvalidDataException("User profiles may not contain shell actions.");
-        if (profile.Modes.Default is not ("smart_touch" or "precision" or "view_only")) throw new InvalidDataException("Invalid default interaction mode.");
+        if (profile.Modes?.Default is not ("smart_touch" or "precision" or "view_only")) throw new InvalidDataException("Invalid default interaction mode.");
     }
     private static bool ContainsShell(AppProfile profile) => profile.Panels.Any(panel => panel.Buttons.Any(button => ContainsShell(button.Action)) || panel.Extra.Any(button => ContainsShell(button.Action)) || ContainsShell(panel.ItemAction)) || profile.Palette.Any(button => ContainsShell(button.Action)) || ContainsShell(profile.Gestures);
     /// <summary>

@@ -3,6 +3,7 @@ using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.Security;
+using Org.BouncyCastle.Security.Certificates;
 using Org.BouncyCastle.Tls;
 using Org.BouncyCastle.X509;
 using SIPSorcery.Net;
@@ -78,15 +79,16 @@ public sealed class DtlsCertificateMaterial
         try
         {
             // Both parsers run only to reject corrupt DER here, so ToRtcCertificate does not throw
-            // later.
-            _ = new X509CertificateParser().ReadCertificate(cert);
+            // later; bytes that hold no certificate at all give null.
+            if (new X509CertificateParser().ReadCertificate(cert) is null) return null;
             _ = PrivateKeyFactory.CreateKey(key);
         }
         catch (Exception exception)
             when (exception is IOException
                 or InvalidCastException
                 or ArgumentException
-                or SecurityUtilityException)
+                or SecurityUtilityException
+                or CertificateException)
         {
             // Returns null for every listed parse failure, just as it does for bad framing, so
             // callers treat all of them as no stored identity.
