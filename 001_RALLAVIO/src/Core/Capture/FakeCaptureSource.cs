@@ -50,9 +50,8 @@ public sealed class FakeCaptureSource : ICaptureSource, IAsyncDisposable
         if (_stop == null || _loop == null) return;
         await _stop.CancelAsync().ConfigureAwait(false);
         // Cancellation ends the timer loop with OperationCanceledException, which is expected here
-        // and swallowed.
-        // A loop that failed still has its error thrown here, after the state is cleared so the
-        // source can start again.
+        // and swallowed. A loop that failed still throws its error here, after the state is cleared
+        // so the source can start again.
         try { await _loop.WaitAsync(cancellationToken).ConfigureAwait(false); }
         catch (OperationCanceledException) { }
         finally { _stop.Dispose(); _stop = null; _loop = null; }
