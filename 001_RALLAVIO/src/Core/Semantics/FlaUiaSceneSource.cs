@@ -67,7 +67,7 @@ public sealed class FlaUiaSceneSource : IDisposable {
   /// Patterns not detected at scan time are never attempted; provider failures return false so that
   /// the next pattern gets a chance.
   /// </summary>
-  bool Try(ElementActivation required,Action activate){if(!activation.HasFlag(required))return false;try{activate();return true;}catch(Exception error)when(error is System.Runtime.InteropServices.COMException or System.ComponentModel.Win32Exception or InvalidOperationException or TimeoutException or System.NotSupportedException or UnauthorizedAccessException or ElementNotAvailableException){return false;}}
+  bool Try(ElementActivation required,Action activate){if(!activation.HasFlag(required))return false;try{activate();return true;}catch(Exception error)when(IsProviderError(error)){return false;}}
  }
  /// <summary>
  /// The default action counts only when it has a non-blank name, because many elements expose the
