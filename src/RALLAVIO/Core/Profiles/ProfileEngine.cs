@@ -58,9 +58,9 @@ public sealed class ProfileEngine
     public AppProfile Match(TrackedWindow window)
     {
         using var _ = _gate.EnterScope();
-        return _profiles.Select(profile => (profile, Score(profile.Match, window)))
-            .Where(candidate => candidate.Item2 != NoMatch)
-            .OrderByDescending(candidate => candidate.Item2).ThenByDescending(candidate => candidate.profile.Match.Priority)
+        return _profiles.Select(profile => (profile, score: Score(profile.Match, window)))
+            .Where(candidate => candidate.score != NoMatch)
+            .OrderByDescending(candidate => candidate.score).ThenByDescending(candidate => candidate.profile.Match.Priority)
             .Select(candidate => candidate.profile).FirstOrDefault() ?? throw new InvalidOperationException("The _fallback profile is missing.");
     }
     /// <summary>

@@ -40,7 +40,7 @@ public sealed class SignedManifestVerifier
         if (signature["algorithm"]?.GetValue<string>() != "Ed25519") throw new InvalidDataException("Unsupported update signature algorithm.");
         var keyId = signature["keyId"]?.GetValue<string>() ?? throw new InvalidDataException("Update key id is missing.");
         var value = signature["value"]?.GetValue<string>() ?? throw new InvalidDataException("Update signature is missing.");
-        var publicKey = DecodeBase64Url(value);
+        var signatureBytes = DecodeBase64Url(value);
         // A key id must match a configured trusted key. The key bytes are never taken from the
         // manifest itself.
         if (!_trustedPublicKeys.TryGetValue(keyId, out var trustedPublicKey)) throw new InvalidDataException("Update manifest uses an untrusted key.");
@@ -49,7 +49,7 @@ public sealed class SignedManifestVerifier
         var unsigned = root.DeepClone().AsObject();
         unsigned.Remove("signature");
         var canonical = Encoding.UTF8.GetBytes(ProtocolJson.Canonicalize(unsigned.ToJsonString()));
-        if (!IdentityKeyStore.Verify(trustedPublicKey, canonical, publicKey)) throw new CryptographicException("Update manifest signature is invalid.");
+        if (!IdentityKeyStore.Verify(trustedPublicKey, canonical, signatureBytes)) throw new CryptographicException("Update manifest signature is invalid.");
         // Releases are read only after the signature check passes. A missing "releases" member
         // yields an empty list, while a missing field inside a release throws.
         var releases = root["releases"]?.AsArray().Select(node =>
