@@ -10,9 +10,9 @@ internal sealed class WindowsMediaSessionController : IMediaSessionController, I
 {
     private readonly SipsorceryPeerSession _transport;
     /// <summary>
-    /// The three values are 1000, 12000 and 6000. Encoder bitrates below are also in kbps.
+    /// Rates are in kbps, as are the encoder bitrates below.
     /// </summary>
-    private readonly BitrateController _bitrateController = new(1_000, 12_000, 6_000);
+    private readonly BitrateController _bitrateController = new(minimumKbps: 1_000, maximumKbps: 12_000, initialKbps: 6_000);
     private readonly SemaphoreSlim _gate = new(1, 1);
     private D3D11DeviceResources? _graphics;
     private WgcNativeCaptureBackend? _captureBackend;
@@ -83,17 +83,17 @@ internal sealed class WindowsMediaSessionController : IMediaSessionController, I
     {
         var display = DisplayGeometry.All().SingleOrDefault(item => item.Index == _monitorIndex)
             ?? throw new InvalidDataException($"Monitor {_monitorIndex} is unavailable.");
-        var encoder = SettingsFor(display, _preset);
+        var settings = SettingsFor(display, _preset);
         _graphics = D3D11DeviceResources.Create();
         _captureBackend = new WgcNativeCaptureBackend(_graphics);
         _captureBackend.CaptureFailed += OnCaptureFailed;
         var capture = new WgcCaptureSource(new CaptureOptions(
             _monitorIndex,
-            encoder.Width,
-            encoder.Height,
-            encoder.FramesPerSecond,
+            settings.Width,
+            settings.Height,
+            settings.FramesPerSecond,
             IdleFramesPerSecond: 3,
-            ConvertHdrToSdr: encoder.HdrToSdr), _captureBackend);
+            ConvertHdrToSdr: settings.HdrToSdr), _captureBackend);
         _encoder = new MediaFoundationEncoder(
             new MediaFoundationH264EncoderBackend(_graphics));
         _sink = new MeasuringVideoSink(_transport);
@@ -101,8 +101,8 @@ internal sealed class WindowsMediaSessionController : IMediaSessionController, I
             capture,
             _encoder,
             _sink,
-            new FrameRateGovernor(encoder.FramesPerSecond));
-        await _pipeline.StartAsync(encoder, cancellationToken).ConfigureAwait(false);
+            new FrameRateGovernor(settings.FramesPerSecond));
+        await _pipeline.StartAsync(settings, cancellationToken).ConfigureAwait(false);
         _statsStop = new CancellationTokenSource();
         _statsTask = SendStatsLoopAsync(_statsStop.Token);
     }

@@ -20,8 +20,8 @@ internal static class WindowsSceneProbe
                 var timer = Stopwatch.StartNew();
                 try
                 {
-                    // Each scan is limited to 350 ms and 64, and the loop index is passed as the
-                    // scan's sequence number.
+                    // Each scan is limited to 350 ms and a depth of 64, and the loop index is passed
+                    // as the scan's sequence number.
                     var elements = scanner.Scan(window.Handle, sequence, TimeSpan.FromMilliseconds(350), 64);
                     Console.WriteLine(JsonSerializer.Serialize(new {
                         sequence,
