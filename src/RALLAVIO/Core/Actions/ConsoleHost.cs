@@ -289,9 +289,7 @@ public sealed class ConsoleHost : IDisposable
     {
         // Parsing happens before the lock is taken, so an unknown name throws without touching the
         // console.
-        var key = ConsoleKey.Parse(name);
-        var (virtualKeyCode, character, control) = key;
-        var virtualKey = virtualKeyCode;
+        var (virtualKey, character, control) = ConsoleKey.Parse(name);
         var scanCode = (ushort)MapVirtualKey(virtualKey, 0);
         using var _ = _gate.EnterScope();
         var keyboard = _keyboard;

@@ -113,7 +113,7 @@ public sealed class MediaFoundationH264EncoderBackend : IMediaFoundationEncoderB
 			transform.ProcessMessage(TMessageType.MessageNotifyStartOfStream, 0);
 			return true;
 		}
-		catch (Exception ex) when (ex is global::SharpGen.Runtime.SharpGenException or NotSupportedException or OutOfMemoryException
+		catch (Exception ex) when (ex is SharpGenException or NotSupportedException or OutOfMemoryException
 			or COMException or InvalidOperationException)
 		{
 			// Kept on a single line because it is appended to event text and exception messages.
@@ -147,7 +147,7 @@ public sealed class MediaFoundationH264EncoderBackend : IMediaFoundationEncoderB
 	}
 	private static string? TryGetString(IMFAttributes attributes, Guid key)
 	{
-		try { return attributes.GetString(key); } catch (global::SharpGen.Runtime.SharpGenException) { return null; }
+		try { return attributes.GetString(key); } catch (SharpGenException) { return null; }
 	}
 
 	private static void ConfigureMediaTypes(IMFTransform transform, VideoEncoderSettings settings)
@@ -280,7 +280,7 @@ public sealed class MediaFoundationH264EncoderBackend : IMediaFoundationEncoderB
 		output.Events?.Dispose();
 		// Need-more-input is a normal result while the encoder buffers frames; the frame yields no
 		// output and the caller gets null instead of an exception.
-		if ((int)result.Code == MfTransformNeedMoreInput)
+		if (result.Code == MfTransformNeedMoreInput)
 		{
 			// Detach before disposing so the same native reference is released only once.
 			DetachAlias(output.Sample, supplied);
@@ -357,7 +357,7 @@ public sealed class MediaFoundationH264EncoderBackend : IMediaFoundationEncoderB
 			// End-of-stream messages are best-effort; the transform is released even if it rejects
 			// them.
 			try { _transform.ProcessMessage(TMessageType.MessageNotifyEndOfStream, 0); _transform.ProcessMessage(TMessageType.MessageNotifyEndStreaming, 0); }
-			catch (global::SharpGen.Runtime.SharpGenException) { }
+			catch (SharpGenException) { }
 			_transform.Dispose(); _transform = null;
 		}
 		_gpuConverter?.Dispose(); _gpuConverter = null;
@@ -443,8 +443,7 @@ internal static class BgraToNv12
 		description.CPUAccessFlags = CpuAccessFlags.Read; description.MiscFlags = ResourceOptionFlags.None;
 		using ID3D11Texture2D staging = surface.DeviceResources.Device.CreateTexture2D(description);
 		surface.DeviceResources.Context.CopyResource(staging, gpuTexture);
-		Result mapResult = surface.DeviceResources.Context.Map(staging, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None, out MappedSubresource mapped);
-		mapResult.CheckError();
+		surface.DeviceResources.Context.Map(staging, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None, out MappedSubresource mapped).CheckError();
 		try { return Convert(mapped.DataPointer, checked((int)mapped.RowPitch), frame.Width, frame.Height, outputWidth, outputHeight); }
 		finally { surface.DeviceResources.Context.Unmap(staging, 0); }
 	}

@@ -35,16 +35,15 @@ public sealed class UpdateDownloader
         var info = new FileInfo(temporary);
         // The size check runs first, which rejects a truncated download before it is hashed.
         if (info.Length != artifact.Size) throw new InvalidDataException("Downloaded update size does not match manifest.");
-        string actual;
+        byte[] actual;
         await using (var stream = File.OpenRead(temporary))
         {
-            var hash = await SHA256.HashDataAsync(stream, cancellationToken).ConfigureAwait(false);
-            actual = Convert.ToHexString(hash).ToLowerInvariant();
+            actual = await SHA256.HashDataAsync(stream, cancellationToken).ConfigureAwait(false);
         }
         // Both hashes are compared as bytes, so a manifest hash in upper or lower case both match.
         // An odd-length or non-hex manifest value throws.
         if (!CryptographicOperations.FixedTimeEquals(
-            Convert.FromHexString(actual),
+            actual,
             Convert.FromHexString(artifact.Sha256))) throw new CryptographicException("Downloaded update hash does not match manifest.");
         // An older installer of the same name is replaced.
         File.Move(temporary, destination, overwrite: true);
