@@ -1,6 +1,7 @@
 // Stand-in for the cloud rendezvous server, which can't be had here. It does the real work the
 // agent relies on: signed pairing registration with one-time secrets, an agent WebSocket that gets
 // TURN credentials and reports revoked devices, and clients that pair or relay session signaling.
+using System.Buffers.Text;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text;
@@ -52,7 +53,7 @@ internal sealed class RendezvousHub(CancellationToken stopping)
     {
         if (!Authentic(request.AgentId, request.PublicKey, request.Timestamp, request.Nonce, request.Signature))
             return Results.Unauthorized();
-        var secret = "pair_" + Base64Url(RandomNumberGenerator.GetBytes(32));
+        var secret = "pair_" + Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(32));
         var expiresAt = Now + PairingSeconds;
         // A newer secret replaces the older one.
         lock (_gate) State(request.AgentId!).Secret = (secret, expiresAt);
@@ -130,7 +131,7 @@ internal sealed class RendezvousHub(CancellationToken stopping)
         var permissions = query["permissions"].SelectMany(value => value!.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)).ToArray();
         var pairing = secret.Length > 0;
         if (deviceId.Length == 0 || pairing && devicePublicKey.Length == 0) return Results.BadRequest();
-        var client = new Link("peer_" + Base64Url(RandomNumberGenerator.GetBytes(12)));
+        var client = new Link("peer_" + Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(12)));
         AgentLink agent;
         lock (_gate)
         {
@@ -183,7 +184,7 @@ internal sealed class RendezvousHub(CancellationToken stopping)
         try { (key, signed) = (Base64UrlDecode(publicKey), Base64UrlDecode(signature)); }
         catch (FormatException) { return false; }
         var text = Encoding.UTF8.GetBytes($"RALLAVIO-SIGNALING-IDENTITY-1\nagent\n{agentId}\n{agentId}\n{timestamp}\n{nonce}");
-        if (key.Length != 32 || agentId != "agent_" + Base64Url(SHA256.HashData(key).AsSpan(0, 18)) ||
+        if (key.Length != 32 || agentId != "agent_" + Base64Url.EncodeToString(SHA256.HashData(key).AsSpan(0, 18)) ||
             !PublicKey.TryImport(SignatureAlgorithm.Ed25519, key, KeyBlobFormat.RawPublicKey, out var verifier) ||
             !SignatureAlgorithm.Ed25519.Verify(verifier!, text, signed))
             return false;
@@ -202,9 +203,6 @@ internal sealed class RendezvousHub(CancellationToken stopping)
         catch (JsonException) { root = default; }
         return root.ValueKind == JsonValueKind.Object && root.TryGetProperty("type", out var type) ? type.ToString() : null;
     }
-
-    private static string Base64Url(ReadOnlySpan<byte> value) =>
-        Convert.ToBase64String(value).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
     private static byte[] Base64UrlDecode(string value) =>
         Convert.FromBase64String(value.Replace('-', '+').Replace('_', '/') + new string('=', (4 - value.Length % 4) % 4));

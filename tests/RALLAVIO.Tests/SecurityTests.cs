@@ -1,3 +1,4 @@
+using System.Buffers.Text;
 using System.Text;
 using System.Text.Json;
 using RALLAVIO.Core.Security;
@@ -14,11 +15,6 @@ public sealed class SecurityTests : IDisposable
         public override DateTimeOffset GetUtcNow() => Now;
     }
 
-    internal static string Base64Url(ReadOnlySpan<byte> value) => Convert.ToBase64String(value).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-
-    internal static byte[] FromBase64Url(string value) =>
-        Convert.FromBase64String(value.Replace('-', '+').Replace('_', '/') + new string('=', (4 - value.Length % 4) % 4));
-
     private IdentityKeyStore Identity() => new(new DpapiSecretStore(Path.Combine(_folder, "identity.key")));
 
     [Fact]
@@ -29,11 +25,11 @@ public sealed class SecurityTests : IDisposable
         using var pairing = new PairingService(identity, time);
         var qr = pairing.Begin("wss://rendezvous.test/", "sha-256 AB:CD");
         var transcript = Encoding.UTF8.GetBytes($"RALLAVIO-DTLS-FINGERPRINT-1\n{identity.AgentId}\nsha-256 AB:CD\n{qr.EphemeralX25519PublicKey}");
-        Assert.True(IdentityKeyStore.Verify(identity.PublicKey, transcript, FromBase64Url(qr.FingerprintSignature)));
+        Assert.True(IdentityKeyStore.Verify(identity.PublicKey, transcript, Base64Url.DecodeFromChars(qr.FingerprintSignature)));
 
         var grant = pairing.Complete(qr.PairingSecret!, "device_1", "key", [DevicePermission.InputMouse, DevicePermission.Filesystem, DevicePermission.InputMouse]);
-        var payload = FromBase64Url(grant.Payload);
-        Assert.True(IdentityKeyStore.Verify(identity.PublicKey, payload, FromBase64Url(grant.Signature)));
+        var payload = Base64Url.DecodeFromChars(grant.Payload);
+        Assert.True(IdentityKeyStore.Verify(identity.PublicKey, payload, Base64Url.DecodeFromChars(grant.Signature)));
         var permissions = JsonDocument.Parse(payload).RootElement.GetProperty("permissions").EnumerateArray().Select(p => p.GetString());
         Assert.Equal(["view", "inputmouse"], permissions);
         Assert.Throws<InvalidOperationException>(() => pairing.Complete(qr.PairingSecret!, "device_1", "key", []));

@@ -1,3 +1,4 @@
+using System.Buffers.Text;
 using System.Net;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
@@ -57,7 +58,7 @@ public sealed class SignalingTests : IAsyncLifetime
     {
         using var key = Key.Create(SignatureAlgorithm.Ed25519);
         var raw = key.PublicKey.Export(KeyBlobFormat.RawPublicKey);
-        return ("device_" + SecurityTests.Base64Url(SHA256.HashData(raw).AsSpan(0, 18)), SecurityTests.Base64Url(raw));
+        return ("device_" + Base64Url.EncodeToString(SHA256.HashData(raw).AsSpan(0, 18)), Base64Url.EncodeToString(raw));
     }
 
     private Task<(ClientWebSocket? Socket, HttpStatusCode Status)> TryConnectAsync(string query) => TryConnectAsync(_server, _identity.AgentId, query);
@@ -111,7 +112,7 @@ public sealed class SignalingTests : IAsyncLifetime
         var grant = await ReceiveAsync(client);
         Assert.Equal("pairing.grant", grant.GetProperty("type").GetString());
         Assert.True(IdentityKeyStore.Verify(_identity.PublicKey,
-            SecurityTests.FromBase64Url(grant.GetProperty("payload").GetString()!), SecurityTests.FromBase64Url(grant.GetProperty("signature").GetString()!)));
+            Base64Url.DecodeFromChars(grant.GetProperty("payload").GetString()!), Base64Url.DecodeFromChars(grant.GetProperty("signature").GetString()!)));
         var device = Assert.Single(_trusted.Load());
         Assert.Equal((deviceId, publicKey, false), (device.DeviceId, device.Ed25519PublicKey, device.Revoked));
         Assert.True(device.Permissions.SetEquals([DevicePermission.View, DevicePermission.Pointer, DevicePermission.Filesystem]));

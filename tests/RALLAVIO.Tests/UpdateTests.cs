@@ -1,3 +1,4 @@
+using System.Buffers.Text;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -20,7 +21,7 @@ public sealed class UpdateTests : IDisposable
             "version":"1.2.0","url":"https://updates.test/setup.exe","sha256":"00","size":1}]}
             """)!.AsObject();
         var signature = signer.Sign(Encoding.UTF8.GetBytes(ProtocolJson.Canonicalize(manifest.ToJsonString())));
-        manifest["signature"] = new JsonObject { ["algorithm"] = "Ed25519", ["keyId"] = "release-1", ["value"] = SecurityTests.Base64Url(signature) };
+        manifest["signature"] = new JsonObject { ["algorithm"] = "Ed25519", ["keyId"] = "release-1", ["value"] = Base64Url.EncodeToString(signature) };
         return manifest;
     }
 
